@@ -37,7 +37,7 @@ public class InvisiRayTests : IClassFixture<Game>
 
     public InvisiRayTests(Game game) { this.game = game; }
 
-    static void RunFrames(GameObject go, float deltaTime, int frames = int.MaxValue)
+    static void RunFrames(GameObject go, float deltaTime, int frames = 1000)
     {
         Time.deltaTime = deltaTime;
         for (int i = 0; i < frames && go.GetComponent<InvisibilityCloak>() != null; i++) go.SendMessage("LateUpdate");
