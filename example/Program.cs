@@ -50,12 +50,11 @@ public static class Scene
     }
 
     // The menu wakes a grid over its ability list.
-    public static AbilityGrid WakeGrid(NamedSpriteList list)
+    public static void WakeGrid(NamedSpriteList list)
     {
         var grid = new GameObject("AbilityGrid").AddComponent<AbilityGrid>();
         Traverse.Create(grid).Field("abilityIcons").SetValue(list);
         grid.gameObject.SendMessage("Awake");
-        return grid;
     }
 
     // Something a ray can hit: a FixTransform and a sprite.

@@ -29,6 +29,7 @@ namespace UnityEngine
         static GameObject Copy(GameObject original)
         {
             var copy = new GameObject(original.name);
+            copy.transform.localScale = original.transform.localScale;
             foreach (Component c in original.components.Skip(1))
             {
                 var k = (Component)c.MemberwiseClone();
