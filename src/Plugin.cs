@@ -153,7 +153,7 @@ namespace MyFirstBoplMod_invisi_ray
             // icon.
             string resourceName = "MyFirstBoplMod_invisi_ray.icon.png"; 
             
-            Stream stream = assembly.GetManifestResourceStream(resourceName);
+            using Stream stream = assembly.GetManifestResourceStream(resourceName);
             if (stream != null)
             {
                 byte[] buffer = new byte[stream.Length];
