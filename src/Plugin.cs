@@ -325,8 +325,8 @@ namespace MyFirstBoplMod_invisi_ray
             {
                 // The fade back in starts fadeTime before duration ends. Example: duration 4,
                 // fadeTime 0.1 means alpha climbs from 0 at 3.9 s to 1 at 4 s.
-                float fadeOutElapsed = timer - (duration - fadeTime);
-                currentAlpha = Mathf.Lerp(0f, 1f, fadeOutElapsed / fadeTime);
+                float fadeInElapsed = timer - (duration - fadeTime);
+                currentAlpha = Mathf.Lerp(0f, 1f, fadeInElapsed / fadeTime);
             }
             else
             {
